@@ -51,7 +51,7 @@ namespace FastSettlementDialogue.Tests
         [Fact]
         public void TranspilerLeavesAMenuWithoutItsPatternAsItWas()
         {
-            MethodInfo transpiler = AccessTools.Method("FastSettlementDialogue.FastSettlementDialoguePatchTranspile:Transpiler");
+            MethodInfo transpiler = AccessTools.Method(typeof(FastSettlementDialogueSubModule).Assembly.GetType("FastSettlementDialogue.FastSettlementDialoguePatchTranspile"), "Transpiler");
             CodeInstruction current = CodeInstruction.Call(typeof(LocationComplex), "get_Current");
             CodeInstruction open = new CodeInstruction(OpCodes.Callvirt, AccessTools.Method(typeof(LocationComplex), "CreateAndOpenMissionController"));
             CodeInstruction find = new CodeInstruction(OpCodes.Callvirt, AccessTools.Method(typeof(LocationComplex), "GetLocationOfCharacter"));
