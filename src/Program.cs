@@ -30,16 +30,16 @@ namespace FastSettlementDialogue
                 {
                     // found a call on get_Current... let's see what we find up to the next branch
                     bool found_predicted_call = false;
-                    int expected_br_count = 2; // two calls expected before the exit branch
+                    int expected_call_count = 2; // two calls expected before the exit branch
                     for (int j = i + 1; j < codes.Count; j++)
                     {
                         if (codes[j].opcode == OpCodes.Call)
-                            expected_br_count -= 1;
+                            expected_call_count -= 1;
                         if (codes[j].opcode == OpCodes.Callvirt)
                             found_predicted_call = codes[j].operand.ToString() == TARGET_MID_OPERAND;
                         if (codes[j].opcode == OpCodes.Br)
                         {
-                            if (found_predicted_call && expected_br_count == 0)
+                            if (found_predicted_call && expected_call_count == 0)
                             {
                                 target_start = i;
                                 target_end = j; // found!
